@@ -152,6 +152,7 @@ public class AIVehicleController : MonoBehaviour
     const int MaxRecoveryAttempts = 3;
 
     RespawnSystem respawnSystem;
+    bool aiCollisionsIgnored;
 
     // ---------------------------------------------------------------
     // Precomputed per-waypoint speed caps, built in Start.
@@ -190,10 +191,15 @@ public class AIVehicleController : MonoBehaviour
         SnapToNearestWaypoint();
         PrecomputePathDanger();
 
-        // Ignore collisions with all other AI vehicles at start.
+        // Ignore collisions with all other AI vehicles at start; Update restores them once
+        // startInvincibilityTime seconds of racing have passed.
+        SetAICollisionsIgnored(true);
+    }
+
+    void SetAICollisionsIgnored(bool ignore)
+    {
+        aiCollisionsIgnored = ignore;
         var myCol = GetComponent<Collider>();
-        // Collisions stay ignored for every pair; nothing shown restores them after
-        // startInvincibilityTime.
         if (myCol != null)
         {
             var others = FindObjectsByType<AIVehicleController>(FindObjectsSortMode.None);
@@ -202,7 +208,7 @@ public class AIVehicleController : MonoBehaviour
                 if (other == this) continue;
                 var otherCol = other.GetComponent<Collider>();
                 if (otherCol != null)
-                    Physics.IgnoreCollision(myCol, otherCol, true);
+                    Physics.IgnoreCollision(myCol, otherCol, ignore);
             }
         }
     }
@@ -327,6 +333,10 @@ public class AIVehicleController : MonoBehaviour
     {
         // While locked (e.g. before the start) no input is sent and stuck timers do not advance.
         if (vehicle.IsInputLocked || waypointPath == null || waypointPath.Waypoints.Length == 0) return;
+
+        if (aiCollisionsIgnored && RaceManager.Instance != null
+            && RaceManager.Instance.RaceElapsedTime >= startInvincibilityTime)
+            SetAICollisionsIgnored(false);
 
         AdvanceWaypoint();
         UpdateStuckRecovery();

@@ -54,7 +54,7 @@ public class PlayerRingShield : MonoBehaviour
     void Awake()
     {
         vehicleController = GetComponent<VehicleController>();
-        burstEffect = GetComponent<RingBurstEffect>();
+        burstEffect = GetComponentInChildren<RingBurstEffect>();
         RingCount = startingRings;
 
         vehicleRenderers = GetComponentsInChildren<Renderer>();
