@@ -338,16 +338,15 @@ namespace UnityEngine
 
         static void Resolve(Collider a, Collider b, Rigidbody ra, Rigidbody rb, Bounds ba, Bounds bb, bool entered)
         {
-            // The axis of least overlap, pointing from b toward a.
-            int axis = 0;
+            // The axis of least overlap, pointing from b toward a: the shortest way apart.
+            Vector3 n = Vector3.zero;
             float depth = float.MaxValue;
             for (int k = 0; k < 3; k++)
             {
-                float overlap = Mathf.Min(ba.max[k], bb.max[k]) - Mathf.Max(ba.min[k], bb.min[k]);
-                if (overlap < depth) { depth = overlap; axis = k; }
+                float side = ba.center[k] >= bb.center[k] ? 1f : -1f;
+                float overlap = side > 0f ? bb.max[k] - ba.min[k] : ba.max[k] - bb.min[k];
+                if (overlap < depth) { depth = overlap; n = Vector3.zero; n[k] = side; }
             }
-            Vector3 n = Vector3.zero;
-            n[axis] = ba.center[axis] >= bb.center[axis] ? 1f : -1f;
             Vector3 va = ra != null ? ra.linearVelocity : Vector3.zero, vb = rb != null ? rb.linearVelocity : Vector3.zero;
             bool da = ra != null && !ra.isKinematic, db = rb != null && !rb.isKinematic;
 
