@@ -87,6 +87,7 @@ public static class Program
                 + $"rings={rings} next={car.GetComponent<LapTracker>().NextCheckpointIndex}"
                 + (car.IsInputLocked ? " locked" : "") + (respawning ? " respawning" : ""));
         }
+        line.Add($"spectator at {s.SpectatorCamera.transform.position}");
         line.Add($"winner=\"{s.WinnerText.text}\" restart=\"{s.RestartText.text}\"");
         return string.Join(" | ", line);
     }
@@ -95,11 +96,12 @@ public static class Program
         $"{label} cam {(camera.gameObject.activeSelf ? "on" : "off")} {camera.rect} "
         + $"{EngineHost.Get<PlayerCameraController.CameraMode>(controller, "currentMode")} at {camera.transform.position}";
 
+    static string Pose(Transform t) => $"{t.position} rot {t.eulerAngles}";
+
     static string PrototypeLine(float t)
     {
         PrototypeScene s = PrototypeScene.Current;
-        return $"t={t:F0}s car {s.Car.transform.position} yaw={s.Car.transform.eulerAngles.y:F0} camera {s.CarCamera.position} | "
-            + $"plane {s.Plane.transform.position} pitch={s.Plane.transform.eulerAngles.x:F0} camera {s.PlaneCamera.position} "
-            + $"propeller={s.Propeller.localEulerAngles.z:F0}";
+        return $"t={t:F0}s car {Pose(s.Car.transform)} camera {Pose(s.CarCamera)} | plane {Pose(s.Plane.transform)} "
+            + $"camera {Pose(s.PlaneCamera)} propeller={s.Propeller.localEulerAngles.z:F0}";
     }
 }

@@ -139,7 +139,7 @@ namespace UnityEngine
         static float Wrap360(float a)
         {
             a %= 360f;
-            return a < 0f ? a + 360f : a;
+            return a < 0f ? a + 360f : a + 0f;
         }
 
         /// <summary>Faces forward with world up kept as up.</summary>
