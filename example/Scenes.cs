@@ -67,7 +67,6 @@ public class RaceScene
     public readonly Camera IntroCamera, CameraP1, CameraP2, SpectatorCamera;
     public readonly PlayerCameraController CameraControllerP1, CameraControllerP2;
     public readonly Text WinnerText, RestartText;
-    public readonly GameObject Obstacle;
     public readonly WaypointPath Path;
 
     public RaceScene()
@@ -92,10 +91,10 @@ public class RaceScene
                     Rail(Vector3.Lerp(a, b, d / Vector3.Distance(a, b)) + left * (HalfWidth + 2f) + Vector3.up);
         }
 
-        Obstacle = Scenes.Make("Obstacle", new Vector3(7.5f, 1f, 100f));
-        Obstacle.tag = "Obstacle";
-        Scenes.Box(Obstacle, new Vector3(1f, 2f, 2f));
-        Scenes.Paint(Obstacle, "Obstacle");
+        GameObject obstacle = Scenes.Make("Obstacle", new Vector3(7.5f, 1f, 100f));
+        obstacle.tag = "Obstacle";
+        Scenes.Box(obstacle, new Vector3(1f, 2f, 2f));
+        Scenes.Paint(obstacle, "Obstacle");
 
         Checkpoint(0, (corners[1] + corners[2]) * 0.5f, 90f);
         Checkpoint(1, new Vector3(2 * Radius, 0f, Length / 2), 180f);
