@@ -270,8 +270,9 @@ namespace UnityEngine
             touching.Clear();
         }
 
-        static IEnumerable<Collider> Live() =>
-            EngineHost.colliders.Where(c => c.enabled && !c.destroyed && c.gameObject.inScene && c.gameObject.activeInHierarchy);
+        static bool IsLive(Collider c) => c.enabled && !c.destroyed && c.gameObject.inScene && c.gameObject.activeInHierarchy;
+
+        static IEnumerable<Collider> Live() => EngineHost.colliders.Where(IsLive);
 
         public static void IgnoreCollision(Collider collider1, Collider collider2, bool ignore = true)
         {
@@ -290,7 +291,7 @@ namespace UnityEngine
             {
                 if ((layerMask & (1 << c.gameObject.layer)) == 0) continue;
                 if (c.isTrigger && queryTriggerInteraction == QueryTriggerInteraction.Ignore) continue;
-                if (!c.enabled || c.destroyed || !c.gameObject.inScene || !c.gameObject.activeInHierarchy) continue;
+                if (!IsLive(c)) continue;
                 if (!c.bounds.RayReaches(origin, dir, best)) continue;
                 if (!c.Cast(origin, dir, out float d, out Vector3 n) || d > best) continue;
                 best = d;
