@@ -369,7 +369,11 @@ public class AIVehicleController : MonoBehaviour
         float xzDist  = new Vector2(delta.x, delta.z).magnitude;
         float yDist   = Mathf.Abs(delta.y);
         if (xzDist < waypointReachDistance && yDist < waypointVerticalTolerance)
+        {
             currentWaypointIndex = waypointPath.NextIndex(currentWaypointIndex);
+            // Reaching a waypoint is progress, so earlier reversals stop counting toward a respawn.
+            recoveryAttempts = 0;
+        }
     }
 
     /// <summary>
@@ -665,8 +669,8 @@ public class AIVehicleController : MonoBehaviour
                 isRecovering = false;
                 stuckTimer   = 0f;
                 recoveryAttempts++;
-                // After three reversals without leaving the stuck state, a respawn is forced; with
-                // no RespawnSystem the counter just resets.
+                // After three reversals without reaching a waypoint, a respawn is forced; with no
+                // RespawnSystem the counter just resets.
                 if (recoveryAttempts >= MaxRecoveryAttempts)
                 {
                     recoveryAttempts = 0;

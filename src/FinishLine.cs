@@ -7,8 +7,9 @@ using UnityEngine;
 ///
 /// Crossings are detected with plane containment rather than OnTriggerEnter.
 /// Each frame, every tracked vehicle's side of the plane through the trigger
-/// (normal = the object's +X) is compared against its recorded side, and a
-/// sign change in either direction is accepted as a crossing.
+/// (normal = the object's +X, the direction of travel) is compared against its
+/// recorded side. Only a change onto the +X side within the trigger's bounds
+/// is accepted as a crossing.
 ///
 /// Credit requires real race progress: a car that has completed every
 /// checkpoint this lap, or — when the scene has no checkpoints — a race that
@@ -65,6 +66,10 @@ public class FinishLine : MonoBehaviour
             bool side = finishPlane.GetSide(playerObj.transform.position);
             // Cars missing from the snapshot, or still on their recorded side, are skipped.
             if (!previousSide.TryGetValue(id, out bool before) || side == before) continue;
+            previousSide[id] = side;
+            // Backward crossings, and crossings of the plane beside the line, are not finishes.
+            Vector3 onPlane = finishPlane.ClosestPointOnPlane(playerObj.transform.position);
+            if (!side || !GetComponent<Collider>().bounds.Contains(onPlane)) continue;
 
             LapTracker lapTracker = playerObj.GetComponent<LapTracker>();
 
@@ -77,12 +82,11 @@ public class FinishLine : MonoBehaviour
             else
                 lapIsValid = RaceManager.Instance.RaceElapsedTime >= minimumLapTime;
 
-            // An invalid crossing leaves the recorded side unchanged, so the car counts as
-            // crossing again when it next becomes valid on that side.
+            // An invalid crossing is still recorded, so the car must cross the line again to count.
             if (lapIsValid)
             {
                 // Only these names or AI cars are credited; any other tagged object returns null
-                // and gets neither credit nor a side update.
+                // and gets no credit.
                 string racer = playerObj.name == "Player" ? "Player 1"
                              : playerObj.name == "Player2" ? "Player 2"
                              : playerObj.GetComponent<AIVehicleController>() != null ? playerObj.name.ToUpper()
@@ -92,9 +96,6 @@ public class FinishLine : MonoBehaviour
                 {
                     lapTracker?.ResetForNewLap();
                     RaceManager.Instance.AnyFinished(racer);
-                    // Recording the new side only on credit means reversing back over the line
-                    // flips the sign again, and with a valid lap that can count.
-                    previousSide[id] = side;
                 }
             }
         }

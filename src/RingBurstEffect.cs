@@ -64,8 +64,9 @@ public class RingBurstEffect : MonoBehaviour
         rb.linearVelocity = direction * speed;
         rb.angularVelocity = Random.insideUnitSphere * 8f;
 
-        yield return new WaitForSeconds(ringLifetime);
-        // The null check covers rings already destroyed elsewhere before the lifetime ends.
-        if (ring != null) Destroy(ring);
+        // The engine destroys the ring after its lifetime, even if this vehicle is disabled or
+        // destroyed before then.
+        Destroy(ring, ringLifetime);
+        yield break;
     }
 }

@@ -85,6 +85,7 @@ public class VehicleController : MonoBehaviour
     private float currentYawRate;
     private Vector3 averageGroundNormal;
     private float visualSteerAngle;
+    private float wheelRollAngle;
     private Collider[] selfColliders;
     private float topSpeed;
 
@@ -255,8 +256,8 @@ public class VehicleController : MonoBehaviour
         else
         {
             // Opposes the current forward or backward motion while the throttle sits in the ±0.05
-            // dead zone.
-            float brakeSign = Mathf.Sign(fwdSpeed) * engineBraking;
+            // dead zone, never more than stops the car within the step.
+            float brakeSign = Mathf.Clamp(fwdSpeed * rb.mass / Time.fixedDeltaTime, -engineBraking, engineBraking);
             rb.AddForce(-transform.forward * brakeSign);
         }
     }
@@ -334,25 +335,24 @@ public class VehicleController : MonoBehaviour
         // Roll angle comes from forward distance over the radius. At 20 m/s and 50 Hz that is 0.4
         // / 0.368 rad, about 62 degrees per step.
         float rollDelta = fwdSpeed / wheelRadius * Mathf.Rad2Deg * Time.fixedDeltaTime;
+        wheelRollAngle = (wheelRollAngle + rollDelta) % 360f;
         // Front wheel angle follows the yaw rate rather than the input. 1 rad/s gives about 6.9
         // degrees.
         float targetSteer = currentYawRate * Mathf.Rad2Deg * 0.12f;
         visualSteerAngle = Mathf.MoveTowards(visualSteerAngle, targetSteer, 180f * Time.fixedDeltaTime);
 
-        SpinWheel(wheelFL, rollDelta, visualSteerAngle);
-        SpinWheel(wheelFR, rollDelta, visualSteerAngle);
-        SpinWheel(wheelRL, rollDelta, 0f);
-        SpinWheel(wheelRR, rollDelta, 0f);
+        SpinWheel(wheelFL, wheelRollAngle, visualSteerAngle);
+        SpinWheel(wheelFR, wheelRollAngle, visualSteerAngle);
+        SpinWheel(wheelRL, wheelRollAngle, 0f);
+        SpinWheel(wheelRR, wheelRollAngle, 0f);
     }
 
-    private void SpinWheel(Transform wheel, float rollDelta, float steerDeg)
+    private void SpinWheel(Transform wheel, float rollAngle, float steerDeg)
     {
         if (wheel == null) return;
-        // Spin is accumulated locally, then the Y euler is overwritten with the steer angle.
-        wheel.Rotate(Vector3.right, rollDelta, Space.Self);
-        var eulers = wheel.localEulerAngles;
-        eulers.y = steerDeg;
-        wheel.localEulerAngles = eulers;
+        // Spin is accumulated in wheelRollAngle and written with the steer angle as one rotation,
+        // so reading back eulers past 90 degrees of roll cannot flip the wheel.
+        wheel.localEulerAngles = new Vector3(rollAngle, steerDeg, 0f);
     }
 
     private void OnCollisionEnter(Collision collision)

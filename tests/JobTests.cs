@@ -23,6 +23,14 @@ public class JobTests : SceneTest
         Assert.InRange(s.Player1.transform.position.y, 0.9f, 1.1f);
         Assert.InRange(s.Player1.transform.forward.x, -0.01f, 0.01f);
         Assert.InRange(Speed(s.Player1), s.Player1.TopSpeed - 0.5f, s.Player1.TopSpeed + 0.01f);
+        Transform wheel = EngineHost.Get<Transform>(s.Player1, "wheelFL");
+        Vector3 rolled = wheel.forward;
+        for (int i = 0; i < 10; i++)
+        {
+            EngineHost.Frame();
+            Assert.True(Vector3.Dot(wheel.right, s.Player1.transform.right) > 0.99f);
+        }
+        Assert.NotEqual(rolled, wheel.forward);
 
         Hold(0.5f, Key.A);
         Assert.True(s.Player1.transform.forward.x < -0.05f);
@@ -112,6 +120,10 @@ public class JobTests : SceneTest
             Run(0.1f);
         }
         Assert.Equal(3, s.Player1.GetComponent<LapTracker>().NextCheckpointIndex);
+        Place(s.Player1, 2 * RaceScene.Radius, RaceScene.FinishZ - 10f);
+        Hold(1.5f, Key.W);
+        Assert.True(s.Player1.transform.position.z > RaceScene.FinishZ);
+        Assert.Equal(RaceManager.RaceState.Racing, s.Manager.CurrentState);
         Place(s.Player1, -1.5f, RaceScene.FinishZ - 10f);
         Hold(1.5f, Key.W);
         Assert.Equal("Player 1 Wins!", s.WinnerText.text);

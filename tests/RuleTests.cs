@@ -11,9 +11,11 @@ public class RuleTests : SceneTest
 {
     static bool Respawning(Component car) => EngineHost.Get<bool>(car.GetComponent<RespawnSystem>(), "isRespawning");
 
-    /// <summary>Puts the car against the obstacle, so that the next physics step is a hit.</summary>
+    /// <summary>Puts the car clear of the obstacle, then against it, so that the next physics step is a hit.</summary>
     static void HitObstacle(Component car)
     {
+        Place(car, 7.5f, 90f);
+        Run(0.02f);
         Place(car, 7.5f, 97.6f);
         Run(0.02f);
     }
@@ -40,7 +42,7 @@ public class RuleTests : SceneTest
     }
 
     [Fact]
-    public void FinishLine_WithoutCheckpointsCreditsAfterMinimumLapTime_AndNeverAnObjectThatIsNoRacer()
+    public void FinishLine_WithoutCheckpointsCreditsAForwardCrossingAfterMinimumLapTime_AndNeverAnObjectThatIsNoRacer()
     {
         RaceScene s = LoadRace();
         foreach (Checkpoint c in UnityEngine.Object.FindObjectsByType<Checkpoint>(FindObjectsSortMode.None)) c.gameObject.SetActive(false);
@@ -51,11 +53,15 @@ public class RuleTests : SceneTest
 
         Hold(2f, Key.W);
         Assert.True(s.Player1.transform.position.z > RaceScene.FinishZ);
-        RunUntil(() => s.Manager.RaceElapsedTime >= 25f, 25f);
+        RunUntil(() => s.Manager.RaceElapsedTime >= 30.2f, 30f);
         marshal.transform.position = new Vector3(-6f, 1f, RaceScene.FinishZ + 5f);
-        RunUntil(() => s.Manager.RaceElapsedTime >= 29.9f, 5f);
+        Place(s.Player1, -1.5f, RaceScene.FinishZ + 1f, 0f, -5f);
+        Run(0.5f);
+        Assert.True(s.Player1.transform.position.z < RaceScene.FinishZ);
         Assert.Equal(RaceManager.RaceState.Racing, s.Manager.CurrentState);
-        Run(0.2f);
+
+        Place(s.Player1, -1.5f, RaceScene.FinishZ - 10f);
+        Hold(1.5f, Key.W);
         Assert.Equal("Player 1 Wins!", s.WinnerText.text);
     }
 

@@ -22,6 +22,7 @@ namespace UnityEngine
         internal static readonly List<Collider> colliders = new List<Collider>();
         internal static readonly List<Coroutine> coroutines = new List<Coroutine>();
         internal static readonly List<Object> pendingDestroys = new List<Object>();
+        internal static readonly List<(Object obj, double at)> timedDestroys = new List<(Object, double)>();
         static readonly Dictionary<int, Action> scenes = new Dictionary<int, Action>();
         static readonly Dictionary<(Type, string), MethodInfo> methods = new Dictionary<(Type, string), MethodInfo>();
         static bool building;
@@ -80,6 +81,7 @@ namespace UnityEngine
             behaviours.Clear();
             coroutines.Clear();
             pendingDestroys.Clear();
+            timedDestroys.Clear();
             Physics.Clear();
             activeScene = buildIndex;
             building = true;
@@ -208,6 +210,11 @@ namespace UnityEngine
 
         static void DestroyPending()
         {
+            foreach (var due in timedDestroys.Where(d => frame * (double)Step >= d.at - 1e-6).ToList())
+            {
+                timedDestroys.Remove(due);
+                Object.Destroy(due.obj);
+            }
             while (pendingDestroys.Count > 0)
             {
                 Object o = pendingDestroys[0];

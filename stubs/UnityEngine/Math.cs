@@ -265,6 +265,13 @@ namespace UnityEngine
             return new Bounds((lo + hi) * 0.5f, hi - lo);
         }
 
+        public bool Contains(Vector3 point)
+        {
+            for (int i = 0; i < 3; i++)
+                if (point[i] < min[i] || point[i] > max[i]) return false;
+            return true;
+        }
+
         internal bool Intersects(Bounds o)
         {
             for (int i = 0; i < 3; i++)
@@ -317,6 +324,8 @@ namespace UnityEngine
 
         /// <summary>True on the side the normal points to.</summary>
         public bool GetSide(Vector3 point) => Vector3.Dot(normal, point) + distance > 0f;
+
+        public Vector3 ClosestPointOnPlane(Vector3 point) => point - normal * (Vector3.Dot(normal, point) + distance);
     }
 
     public struct LayerMask

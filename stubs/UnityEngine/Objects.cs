@@ -101,6 +101,9 @@ namespace UnityEngine
             EngineHost.pendingDestroys.Add(obj);
         }
 
+        /// <summary>Takes effect at the end of the frame that is t seconds on.</summary>
+        public static void Destroy(Object obj, float t) => EngineHost.timedDestroys.Add((obj, EngineHost.frame * (double)EngineHost.Step + t));
+
         public static T[] FindObjectsByType<T>(FindObjectsSortMode sortMode) where T : Object =>
             FindObjectsByType<T>(FindObjectsInactive.Exclude, sortMode);
 
