@@ -27,6 +27,10 @@ namespace UnityEngine
         static readonly Dictionary<(Type, string), MethodInfo> methods = new Dictionary<(Type, string), MethodInfo>();
         static bool building;
 
+        /// <summary>Seconds since the start, and whether a moment in them has come.</summary>
+        internal static double Now => frame * (double)Step;
+        internal static bool Due(double at) => Now >= at - 1e-6;
+
         public static void RegisterScene(int buildIndex, Action build) => scenes[buildIndex] = build;
 
         /// <summary>A fresh start: time from zero, the keyboard released, then the scene loaded.</summary>
@@ -56,7 +60,7 @@ namespace UnityEngine
                 if (c.done) continue;
                 if (Object.IsNull(c.owner) || !c.owner.gameObject.activeInHierarchy) { c.owner.StopCoroutine(c); continue; }
                 bool ready = c.waitingFor != null ? c.waitingFor.done
-                    : c.resumeAt > 0 ? frame * (double)Step >= c.resumeAt - 1e-6
+                    : c.resumeAt > 0 ? Due(c.resumeAt)
                     : c.yieldedFrame < frame;
                 if (ready) Resume(c);
             }
@@ -190,7 +194,7 @@ namespace UnityEngine
                 if (c.done) return;
                 if (!c.routine.MoveNext()) { End(c); return; }
                 object y = c.routine.Current;
-                if (y is WaitForSeconds w) c.resumeAt = frame * (double)Step + w.seconds;
+                if (y is WaitForSeconds w) c.resumeAt = Now + w.seconds;
                 else if (y is Coroutine inner)
                 {
                     if (inner.done) continue;
@@ -210,11 +214,12 @@ namespace UnityEngine
 
         static void DestroyPending()
         {
-            foreach (var due in timedDestroys.Where(d => frame * (double)Step >= d.at - 1e-6).ToList())
-            {
-                timedDestroys.Remove(due);
-                Object.Destroy(due.obj);
-            }
+            for (int i = timedDestroys.Count - 1; i >= 0; i--)
+                if (Due(timedDestroys[i].at))
+                {
+                    Object.Destroy(timedDestroys[i].obj);
+                    timedDestroys.RemoveAt(i);
+                }
             while (pendingDestroys.Count > 0)
             {
                 Object o = pendingDestroys[0];

@@ -265,12 +265,7 @@ namespace UnityEngine
             return new Bounds((lo + hi) * 0.5f, hi - lo);
         }
 
-        public bool Contains(Vector3 point)
-        {
-            for (int i = 0; i < 3; i++)
-                if (point[i] < min[i] || point[i] > max[i]) return false;
-            return true;
-        }
+        public bool Contains(Vector3 point) => Intersects(new Bounds(point, Vector3.zero));
 
         internal bool Intersects(Bounds o)
         {

@@ -102,7 +102,7 @@ namespace UnityEngine
         }
 
         /// <summary>Takes effect at the end of the frame that is t seconds on.</summary>
-        public static void Destroy(Object obj, float t) => EngineHost.timedDestroys.Add((obj, EngineHost.frame * (double)EngineHost.Step + t));
+        public static void Destroy(Object obj, float t) => EngineHost.timedDestroys.Add((obj, EngineHost.Now + t));
 
         public static T[] FindObjectsByType<T>(FindObjectsSortMode sortMode) where T : Object =>
             FindObjectsByType<T>(FindObjectsInactive.Exclude, sortMode);
@@ -317,7 +317,7 @@ namespace UnityEngine
     {
         public static float deltaTime => EngineHost.Step;
         public static float fixedDeltaTime => EngineHost.Step;
-        public static float time => (float)(EngineHost.frame * (double)EngineHost.Step);
+        public static float time => (float)EngineHost.Now;
         public static int frameCount => EngineHost.frame;
     }
 

@@ -320,9 +320,9 @@ namespace UnityEngine
                 {
                     var (a, boundsA, ra) = colliders[i];
                     var (b, boundsB, rb) = colliders[j];
-                    if ((ra == null && rb == null) || ra == rb || ignored.Contains(Key(a, b))) continue;
-                    if (!boundsA.Intersects(boundsB)) continue;
                     var key = Key(a, b);
+                    if ((ra == null && rb == null) || ra == rb || ignored.Contains(key)) continue;
+                    if (!boundsA.Intersects(boundsB)) continue;
                     now.Add(key);
                     bool entered = !touching.Contains(key);
                     if (a.isTrigger || b.isTrigger)
