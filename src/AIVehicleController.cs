@@ -181,7 +181,7 @@ public class AIVehicleController : MonoBehaviour
         // Must run before any SetExternalInput in Update so the AI owns the vehicle's input.
         vehicle.EnableExternalInput();
         if (guardLayer == -1)
-            guardLayer = UnityEngine.LayerMask.NameToLayer(GuardLayerName);
+            guardLayer = LayerMask.NameToLayer(GuardLayerName);
     }
 
     void Start()
@@ -403,17 +403,15 @@ public class AIVehicleController : MonoBehaviour
 
         // Ring seeking only runs on full throttle and while no guard hit is
         // pulling the AI away — both must have clear ground to steer freely.
-        bool braking = currentThrottle >= 1f;
-        // Despite the names, this ring gate is true at full throttle with no significant guard
-        // pull.
-        bool cornerClose = Mathf.Abs(guardSteer) < 0.05f;
+        bool fullThrottle = currentThrottle >= 1f;
+        bool guardClear = Mathf.Abs(guardSteer) < 0.05f;
 
-        float ringWeight = (braking && cornerClose) ? ComputeRingSteer() * ringSeekWeight : 0f;
+        float ringSteer = (fullThrottle && guardClear) ? ComputeRingSteer() * ringSeekWeight : 0f;
 
         return Mathf.Clamp(
             ComputeWaypointSteer()
             + guardSteer * guardAvoidWeight
-            + ringWeight
+            + ringSteer
             + ComputeAvoidSteer() * avoidWeight,
             -1f, 1f);
     }
