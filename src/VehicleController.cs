@@ -257,8 +257,8 @@ public class VehicleController : MonoBehaviour
         {
             // Opposes the current forward or backward motion while the throttle sits in the ±0.05
             // dead zone, never more than stops the car within the step.
-            float brakeSign = Mathf.Clamp(fwdSpeed * rb.mass / Time.fixedDeltaTime, -engineBraking, engineBraking);
-            rb.AddForce(-transform.forward * brakeSign);
+            float engineBrakeForce = Mathf.Clamp(fwdSpeed * rb.mass / Time.fixedDeltaTime, -engineBraking, engineBraking);
+            rb.AddForce(-transform.forward * engineBrakeForce);
         }
     }
 
