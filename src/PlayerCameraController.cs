@@ -54,8 +54,7 @@ public class PlayerCameraController : MonoBehaviour
         switch (currentMode)
         {
             case CameraMode.ThirdPerson:
-                Vector3 tpPos = target.position + target.TransformDirection(thirdPersonOffset);
-                transform.position = tpPos;
+                transform.position = target.position + target.TransformDirection(thirdPersonOffset);
                 Vector3 lookTarget = target.position + target.forward * lookAheadDistance;
                 // Faces a point ahead of the car, matching where UpdateThirdPerson's Slerp
                 // converges.
@@ -66,8 +65,7 @@ public class PlayerCameraController : MonoBehaviour
                 transform.rotation = target.rotation;
                 break;
             case CameraMode.Backwards:
-                Vector3 bwPos = target.position + target.TransformDirection(backwardsOffset);
-                transform.position = bwPos;
+                transform.position = target.position + target.TransformDirection(backwardsOffset);
                 Vector3 toCar = target.position - transform.position;
                 // Skips rotation when the offset is near zero, which would make LookRotation
                 // degenerate.
