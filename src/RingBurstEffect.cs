@@ -1,4 +1,3 @@
-using System.Collections;
 using UnityEngine;
 
 /// <summary>
@@ -30,11 +29,11 @@ public class RingBurstEffect : MonoBehaviour
         int spawnCount = Mathf.Min(count, burstCount);
         for (int i = 0; i < spawnCount; i++)
         {
-            StartCoroutine(SpawnScatterRing());
+            SpawnScatterRing();
         }
     }
 
-    private IEnumerator SpawnScatterRing()
+    private void SpawnScatterRing()
     {
         // Random horizontal heading plus an upward component of 0.3 to upwardBias, normalized so
         // speed alone sets the launch magnitude.
@@ -67,6 +66,5 @@ public class RingBurstEffect : MonoBehaviour
         // The engine destroys the ring after its lifetime, even if this vehicle is disabled or
         // destroyed before then.
         Destroy(ring, ringLifetime);
-        yield break;
     }
 }
